@@ -1,0 +1,40 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+
+namespace WelriRia
+{
+    public static partial class LauncherAssets
+    {
+        // Base64 Encoded Images
+
+        public static readonly string KnightBadgeBase64;
+
+        public static readonly string MageBadgeBase64;
+
+        public static readonly string HeaderBgBase64;
+
+        // --- DECODER METHODS ---
+
+        public static System.Drawing.Image GetKnightBadge() {
+            // Each call decodes again and returns a new Image that the caller owns and should
+            // dispose. A null field throws ArgumentNullException, and text that is not valid
+            // Base64 throws FormatException.
+            byte[] imageBytes = Convert.FromBase64String(KnightBadgeBase64);
+            using (var ms = new MemoryStream(imageBytes)) { return System.Drawing.Image.FromStream(ms); }
+        }
+
+        public static System.Drawing.Image GetMageBadge() {
+            // Same rules as the knight badge: a new Image on every call.
+            byte[] imageBytes = Convert.FromBase64String(MageBadgeBase64);
+            using (var ms = new MemoryStream(imageBytes)) { return System.Drawing.Image.FromStream(ms); }
+        }
+
+        public static System.Drawing.Image GetHeaderBg() {
+            // Same rules as the knight badge: a new Image on every call.
+            byte[] imageBytes = Convert.FromBase64String(HeaderBgBase64);
+            using (var ms = new MemoryStream(imageBytes)) { return System.Drawing.Image.FromStream(ms); }
+        }
+    }
+}
