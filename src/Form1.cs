@@ -14,7 +14,7 @@ namespace WelriRia
 {
     public class Form1 : Form
     {
-        private const string BASE_URL = "https://game-portal.example/";
+        private static readonly string BASE_URL = Environment.GetEnvironmentVariable("LAUNCHER_BASE_URL") ?? "https://game-portal.example/";
         private const string LINK_DISCORD = "https://discord.gg/invite-code";
         private const string LINK_WHATSAPP = "https://web.whatsapp.com/";
         private const string LINK_INSTAGRAM = "https://www.instagram.com/game.portal/";
@@ -444,7 +444,7 @@ namespace WelriRia
             string targetDir = GetClientDirectory(clientType);
 
             // Buscar version.json no servidor
-            string versionUrl = "https://game-portal.example/updater/" + clientType + "/version.json?t=" + DateTime.Now.Ticks;
+            string versionUrl = BASE_URL + "updater/" + clientType + "/version.json?t=" + DateTime.Now.Ticks;
 
             try
             {
@@ -495,7 +495,7 @@ namespace WelriRia
                         if (mustDownload)
                         {
                             // Download the actual file
-                            string fileDownloadUrl = "https://game-portal.example/updater/" + clientType + "/" + rel + "?h=" + hash;
+                            string fileDownloadUrl = BASE_URL + "updater/" + clientType + "/" + rel + "?h=" + hash;
                             string nameOnly = Path.GetFileName(rel);
 
                             // Download with retry (up to 3 attempts)

@@ -9,11 +9,8 @@ namespace WelriRia.Tests
         [Fact]
         public void OpensWithBothCardsAndAsksForAClient()
         {
-            using (Form1 form = new Form1())
+            using (Form1 form = Launcher.Open(Launcher.TempDir()))
             {
-                form.Show();
-                Application.DoEvents();
-
                 Panel card860 = Launcher.Field<Panel>(form, "card860");
                 Panel cardOTC = Launcher.Field<Panel>(form, "cardOTC");
                 Assert.NotNull(card860.Controls.OfType<PictureBox>().Single().Image);

@@ -1,0 +1,2 @@
+-- OTC sample start script
+print("OTC Dorvalor")

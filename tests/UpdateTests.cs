@@ -1,0 +1,102 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace WelriRia.Tests
+{
+    public class UpdateTests
+    {
+        private static string Served(string folder, string rel, string text)
+        {
+            string path = Path.Combine(folder, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        [Fact]
+        public void PickingACardDownloadsTheClientFiles()
+        {
+            string served = Launcher.TempDir();
+            string configHome = Launcher.TempDir();
+            Served(served, "860/config.ini", "version=8.60");
+            Served(served, "860/data/things.txt", "things");
+            using (Process server = Launcher.StartUpdateServer(served))
+            using (Form1 form = Launcher.Open(configHome))
+            {
+                try { Launcher.PickAndWait(form, "card860"); }
+                finally { server.Kill(); }
+
+                string clientDir = Path.Combine(configHome, "Dorvalor", "860");
+                Assert.Equal("version=8.60", File.ReadAllText(Path.Combine(clientDir, "config.ini")));
+                Assert.Equal("things", File.ReadAllText(Path.Combine(clientDir, "data", "things.txt")));
+                Assert.Equal(100, Launcher.Field<ProgressBar>(form, "prgBar").Value);
+                Assert.Equal("CLIENTE 8.60 DORVALOR ATUALIZADO E PRONTO PARA JOGAR!", Launcher.Field<Label>(form, "lblStatus").Text);
+            }
+        }
+
+        [Fact]
+        public void OnlyMissingOrChangedFilesAreFetchedAgain()
+        {
+            string served = Launcher.TempDir();
+            string configHome = Launcher.TempDir();
+            string clientDir = Path.Combine(configHome, "Dorvalor", "otc");
+            Served(served, "otc/same.txt", "same");
+            Served(served, "otc/edited.txt", "new!");
+            Served(served, "otc/longer.txt", "longer");
+            string same = Served(clientDir, "same.txt", "same");
+            Served(clientDir, "edited.txt", "old!");
+            Served(clientDir, "longer.txt", "long");
+            DateTime old = new DateTime(2020, 1, 1);
+            File.SetLastWriteTime(same, old);
+            using (Process server = Launcher.StartUpdateServer(served))
+            using (Form1 form = Launcher.Open(configHome))
+            {
+                try { Launcher.PickAndWait(form, "cardOTC"); }
+                finally { server.Kill(); }
+
+                Assert.Equal(old, File.GetLastWriteTime(same));
+                Assert.Equal("new!", File.ReadAllText(Path.Combine(clientDir, "edited.txt")));
+                Assert.Equal("longer", File.ReadAllText(Path.Combine(clientDir, "longer.txt")));
+            }
+        }
+
+        [Fact]
+        public void WithNoServerTheErrorIsLoggedAndTheWarningShown()
+        {
+            string configHome = Launcher.TempDir();
+            using (Form1 form = Launcher.Open(configHome))
+            {
+                Launcher.PickAndWait(form, "card860");
+
+                Assert.True(File.Exists(Path.Combine(configHome, "Dorvalor", "860", "launcher_error.txt")));
+                Assert.Equal("VERIFICAÇÃO CONCLUÍDA COM AVISO. ABRINDO OFFLINE...", Launcher.Field<Label>(form, "lblStatus").Text);
+            }
+        }
+
+        [Fact]
+        public void ParseVersionJsonSkipsAnEntryWithoutSha256()
+        {
+            using (Form1 form = Launcher.Open(Launcher.TempDir()))
+            {
+                IList files = (IList)Launcher.Call(form, "ParseVersionJson", "{\"files\": [{\"path\": \"a.txt\", \"size\": 1}, {\"path\": \"b.txt\", \"size\": 2, \"sha256\": \"ab\"}]}");
+
+                Assert.Equal("b.txt", Launcher.Field<string>(Assert.Single(files), "Path"));
+            }
+        }
+
+        [Fact]
+        public void IsInsideDirectoryRefusesPathsOutsideTheClientFolder()
+        {
+            string root = Launcher.TempDir();
+            string clientDir = Path.Combine(root, "860");
+
+            Assert.True((bool)Launcher.Call(typeof(Form1), "IsInsideDirectory", clientDir, Path.Combine(clientDir, "data", "a.txt")));
+            Assert.False((bool)Launcher.Call(typeof(Form1), "IsInsideDirectory", clientDir, Path.Combine(root, "a.txt")));
+            Assert.False((bool)Launcher.Call(typeof(Form1), "IsInsideDirectory", clientDir, Path.Combine(root, "860-other", "a.txt")));
+        }
+    }
+}
