@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -56,6 +57,27 @@ namespace WelriRia.Tests
         {
             Click(Field<Panel>(form, card));
             WaitFor(() => Field<Button>(form, "btnPlay").Enabled);
+        }
+
+        // Runs an action that opens a MessageBox, closes the box and returns its caption (null when none opened).
+        public static string DismissDialog(Action action)
+        {
+            string caption = null;
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 100 })
+            {
+                timer.Tick += (s, e) => {
+                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) { caption = dialog.Text; dialog.Close(); }
+                };
+                timer.Start();
+                action();
+            }
+            return caption;
+        }
+
+        public static string WaitForLine(string path)
+        {
+            WaitFor(() => File.Exists(path) && File.ReadAllText(path).EndsWith(Environment.NewLine));
+            return File.ReadAllText(path).Trim();
         }
 
         public static void WaitFor(Func<bool> condition)
