@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -25,10 +26,20 @@ namespace WelriRia.Tests
             Environment.SetEnvironmentVariable("LAUNCHER_BASE_URL", "http://127.0.0.1:" + Port + "/");
         }
 
+        // Captions of the MessageBoxes that the open form showed; each is closed at once, so no test waits on one.
+        public static readonly List<string> Dialogs = new List<string>();
+
         public static Form1 Open(string configHome)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
             Form1 form = new Form1();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 100 };
+            timer.Tick += (s, e) => {
+                foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) { Dialogs.Add(dialog.Text); dialog.Close(); }
+            };
+            form.Disposed += (s, e) => timer.Dispose();
+            Dialogs.Clear();
+            timer.Start();
             form.Show();
             Application.DoEvents();
             return form;
@@ -57,21 +68,6 @@ namespace WelriRia.Tests
         {
             Click(Field<Panel>(form, card));
             WaitFor(() => Field<Button>(form, "btnPlay").Enabled);
-        }
-
-        // Runs an action that opens a MessageBox, closes the box and returns its caption (null when none opened).
-        public static string DismissDialog(Action action)
-        {
-            string caption = null;
-            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 100 })
-            {
-                timer.Tick += (s, e) => {
-                    foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) { caption = dialog.Text; dialog.Close(); }
-                };
-                timer.Start();
-                action();
-            }
-            return caption;
         }
 
         public static string WaitForLine(string path)

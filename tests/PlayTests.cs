@@ -38,7 +38,8 @@ namespace WelriRia.Tests
                 Launcher.PickAndWait(form, "card860");
                 Button play = Launcher.Field<Button>(form, "btnPlay");
                 Assert.True(File.Exists(Path.Combine(clientDir, "launcher_error.txt")));
-                Assert.Equal("Aviso", Launcher.DismissDialog(play.PerformClick));
+                play.PerformClick();
+                Assert.Equal(new[] { "Aviso" }, Launcher.Dialogs);
 
                 File.Copy(Path.Combine(SampleFolder, "860", "Dorvalor-Global.exe"), Path.Combine(clientDir, "Tibia.exe"));
                 play.PerformClick();
@@ -60,12 +61,13 @@ namespace WelriRia.Tests
             {
                 try
                 {
-                    Assert.Equal("Aviso", Launcher.DismissDialog(() => Launcher.Click(Launcher.Field<Panel>(form, "card860"))));
+                    Launcher.Click(Launcher.Field<Panel>(form, "card860"));
                     Thread.Sleep(1000);
                     Application.DoEvents();
                 }
                 finally { server.Kill(); game.Kill(); }
 
+                Assert.Equal(new[] { "Aviso" }, Launcher.Dialogs);
                 Assert.Equal("FECHE O CLIENT 8.60 PARA ATUALIZAR", Launcher.Field<Label>(form, "lblStatus").Text);
                 Assert.Empty(Directory.GetFiles(configHome, "*", SearchOption.AllDirectories));
             }
