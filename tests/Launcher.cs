@@ -59,14 +59,9 @@ namespace WelriRia.Tests
             return server;
         }
 
-        public static void Click(Control control)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, new object[] { EventArgs.Empty });
-        }
-
         public static void PickAndWait(Form1 form, string card)
         {
-            Click(Field<Panel>(form, card));
+            Call(Field<Panel>(form, card), "OnClick", EventArgs.Empty);
             WaitFor(() => Field<Button>(form, "btnPlay").Enabled);
         }
 

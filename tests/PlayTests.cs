@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -61,7 +62,7 @@ namespace WelriRia.Tests
             {
                 try
                 {
-                    Launcher.Click(Launcher.Field<Panel>(form, "card860"));
+                    Launcher.Call(Launcher.Field<Panel>(form, "card860"), "OnClick", EventArgs.Empty);
                     Thread.Sleep(1000);
                     Application.DoEvents();
                 }
