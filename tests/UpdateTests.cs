@@ -9,7 +9,7 @@ namespace WelriRia.Tests
 {
     public class UpdateTests
     {
-        private static string Served(string folder, string rel, string text)
+        private static string WriteFile(string folder, string rel, string text)
         {
             string path = Path.Combine(folder, rel);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -22,8 +22,8 @@ namespace WelriRia.Tests
         {
             string served = Launcher.TempDir();
             string configHome = Launcher.TempDir();
-            Served(served, "860/config.ini", "version=8.60");
-            Served(served, "860/data/things.txt", "things");
+            WriteFile(served, "860/config.ini", "version=8.60");
+            WriteFile(served, "860/data/things.txt", "things");
             using (Process server = Launcher.StartUpdateServer(served))
             using (Form1 form = Launcher.Open(configHome))
             {
@@ -44,12 +44,12 @@ namespace WelriRia.Tests
             string served = Launcher.TempDir();
             string configHome = Launcher.TempDir();
             string clientDir = Path.Combine(configHome, "Dorvalor", "otc");
-            Served(served, "otc/same.txt", "same");
-            Served(served, "otc/edited.txt", "new!");
-            Served(served, "otc/longer.txt", "longer");
-            string same = Served(clientDir, "same.txt", "same");
-            Served(clientDir, "edited.txt", "old!");
-            Served(clientDir, "longer.txt", "long");
+            WriteFile(served, "otc/same.txt", "same");
+            WriteFile(served, "otc/edited.txt", "new!");
+            WriteFile(served, "otc/longer.txt", "longer");
+            string same = WriteFile(clientDir, "same.txt", "same");
+            WriteFile(clientDir, "edited.txt", "old!");
+            WriteFile(clientDir, "longer.txt", "long");
             DateTime old = new DateTime(2020, 1, 1);
             File.SetLastWriteTime(same, old);
             using (Process server = Launcher.StartUpdateServer(served))
