@@ -561,6 +561,8 @@ namespace WelriRia
 
         private void UpdateWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
+            // O progresso do download chega por outra thread e pode vir depois do fim: não sobrescrever o status final
+            if (!updateWorker.IsBusy) return;
             int pct = Math.Min(100, Math.Max(0, e.ProgressPercentage));
             prgBar.Value = pct;
             lblPercentage.Text = pct.ToString() + "%";
