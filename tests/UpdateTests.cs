@@ -39,7 +39,7 @@ namespace WelriRia.Tests
         }
 
         [Fact]
-        public void OnlyMissingOrChangedFilesAreFetchedAgain()
+        public void ChangedFilesAreFetchedAgainAndMatchingOnesLeftAlone()
         {
             string served = Launcher.TempDir();
             string configHome = Launcher.TempDir();
