@@ -252,8 +252,10 @@ namespace WelriRia
                 Rectangle r = new Rectangle(x, y, 75, 28);
                 g.FillRectangle(sb, r);
                 g.DrawRectangle(p, r);
-                StringFormat sf = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-                g.DrawString(text, f, tb, r, sf);
+                using (StringFormat sf = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                {
+                    g.DrawString(text, f, tb, r, sf);
+                }
             }
         }
 
@@ -281,6 +283,7 @@ namespace WelriRia
             if (headerBg != null)
             {
                 g.DrawImage(headerBg, 0, 0, 1024, 240);
+                headerBg.Dispose();
             }
 
             // Borda Dourada do Launcher Inteiro
@@ -441,6 +444,7 @@ namespace WelriRia
         private void UpdateWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             string clientType = (string)e.Argument;
+            e.Result = clientType;
             string targetDir = GetClientDirectory(clientType);
 
             // Buscar version.json no servidor
@@ -448,6 +452,7 @@ namespace WelriRia
 
             try
             {
+                File.Delete(Path.Combine(targetDir, "launcher_error.txt"));
                 using (WebClient wc = new WebClient())
                 {
                     wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
@@ -574,6 +579,8 @@ namespace WelriRia
 
         private void UpdateWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // Outro card foi escolhido durante a atualização: verificar agora o cliente escolhido
+            if ((string)e.Result != selectedClient) { SelectCard(selectedClient); return; }
             prgBar.Value = 100;
             lblPercentage.Text = "100%";
             string clientName = selectedClient == "860" ? "CLIENTE 8.60 DORVALOR" : "OTC DORVALOR";

@@ -39,6 +39,28 @@ namespace WelriRia.Tests
         }
 
         [Fact]
+        public void PickingTheOtherCardDuringAnUpdateUpdatesThatClient()
+        {
+            string served = Launcher.TempDir();
+            string configHome = Launcher.TempDir();
+            WriteFile(served, "860/config.ini", "version=8.60");
+            WriteFile(served, "otc/init.lua", "otc");
+            using (Process server = Launcher.StartUpdateServer(served))
+            using (Form1 form = Launcher.Open(configHome))
+            {
+                try
+                {
+                    Launcher.Call(Launcher.Field<Panel>(form, "card860"), "OnClick", EventArgs.Empty);
+                    Launcher.PickAndWait(form, "cardOTC");
+                }
+                finally { server.Kill(); }
+
+                Assert.Equal("otc", File.ReadAllText(Path.Combine(configHome, "Dorvalor", "otc", "init.lua")));
+                Assert.Equal("OTC DORVALOR ATUALIZADO E PRONTO PARA JOGAR!", Launcher.Field<Label>(form, "lblStatus").Text);
+            }
+        }
+
+        [Fact]
         public void ChangedFilesAreFetchedAgainAndMatchingOnesLeftAlone()
         {
             string served = Launcher.TempDir();
