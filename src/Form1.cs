@@ -504,23 +504,19 @@ namespace WelriRia
                             string nameOnly = Path.GetFileName(rel);
 
                             // Download with retry (up to 3 attempts)
-                            bool success = false;
                             for (int attempt = 1; attempt <= 3; attempt++)
                             {
                                 try
                                 {
-                                    System.Net.DownloadProgressChangedEventHandler handler = null;
                                     Stopwatch sw = Stopwatch.StartNew();
-                                    long bytesDownloaded = 0;
-                                    handler = new System.Net.DownloadProgressChangedEventHandler(
-                                        delegate(object s, System.Net.DownloadProgressChangedEventArgs ev)
+                                    DownloadProgressChangedEventHandler handler = new DownloadProgressChangedEventHandler(
+                                        delegate(object s, DownloadProgressChangedEventArgs ev)
                                         {
-                                            bytesDownloaded = ev.BytesReceived;
                                             double elapsed = sw.Elapsed.TotalSeconds;
                                             string speed = "";
                                             if (elapsed > 0.1)
                                             {
-                                                double mbPerSec = bytesDownloaded / 1024d / 1024d / elapsed;
+                                                double mbPerSec = ev.BytesReceived / 1024d / 1024d / elapsed;
                                                 speed = " - " + mbPerSec.ToString("0.0") + " MB/s";
                                             }
                                             updateWorker.ReportProgress(currentPct, "BAIXANDO " + nameOnly.ToUpper() + "... (" + ev.ProgressPercentage + "%)" + speed);
@@ -534,7 +530,6 @@ namespace WelriRia
                                         fwc.DownloadFileTaskAsync(new Uri(fileDownloadUrl), localPath).Wait();
                                     }
 
-                                    success = true;
                                     break;
                                 }
                                 catch
