@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Windows.Forms;
 
 namespace WelriRia
 {
@@ -17,24 +16,24 @@ namespace WelriRia
 
         // --- DECODER METHODS ---
 
-        public static System.Drawing.Image GetKnightBadge() {
+        public static Image GetKnightBadge() {
             // Each call decodes again and returns a new Image that the caller owns and should
             // dispose. A null field throws ArgumentNullException, and text that is not valid
             // Base64 throws FormatException.
             byte[] imageBytes = Convert.FromBase64String(KnightBadgeBase64);
-            using (var ms = new MemoryStream(imageBytes)) { return System.Drawing.Image.FromStream(ms); }
+            using (var ms = new MemoryStream(imageBytes)) { return Image.FromStream(ms); }
         }
 
-        public static System.Drawing.Image GetMageBadge() {
+        public static Image GetMageBadge() {
             // Same rules as the knight badge: a new Image on every call.
             byte[] imageBytes = Convert.FromBase64String(MageBadgeBase64);
-            using (var ms = new MemoryStream(imageBytes)) { return System.Drawing.Image.FromStream(ms); }
+            using (var ms = new MemoryStream(imageBytes)) { return Image.FromStream(ms); }
         }
 
-        public static System.Drawing.Image GetHeaderBg() {
+        public static Image GetHeaderBg() {
             // Same rules as the knight badge: a new Image on every call.
             byte[] imageBytes = Convert.FromBase64String(HeaderBgBase64);
-            using (var ms = new MemoryStream(imageBytes)) { return System.Drawing.Image.FromStream(ms); }
+            using (var ms = new MemoryStream(imageBytes)) { return Image.FromStream(ms); }
         }
     }
 }
