@@ -325,8 +325,8 @@ namespace WelriRia
                 if (procs.Length > 0) return true;
 
                 string originalProcName = clientType == "860" ? "Tibia" : "otclient_gl_x64";
-                Process[] procs2 = Process.GetProcessesByName(originalProcName);
-                return procs2.Length > 0;
+                Process[] originalProcs = Process.GetProcessesByName(originalProcName);
+                return originalProcs.Length > 0;
             }
             catch { return false; }
         }
